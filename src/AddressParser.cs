@@ -4,7 +4,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using System;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using FishNet;
 using FishNet.Managing;
 using FishNet.Object;

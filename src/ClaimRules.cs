@@ -3,6 +3,9 @@ using System.Globalization;
 
 namespace Driftwood.Connect
 {
+    // The server's verdict on a claim, as ClaimRules.ReadAnswer reads it.
+    internal enum ClaimAnswer { Unknown, Accepted, Refused }
+
     // The parts of the handshake that need neither the game, a Steam client nor a server:
     // what counts as a real id, how the two ports line up, and what the request says on
     // the wire.

@@ -128,6 +128,7 @@ namespace Driftwood.Connect
                 _fClientConnectionExpected.SetValue(__instance, true);
                 bool started = transport.StartConnection(false);
                 DriftwoodConnectPlugin.L.LogInfo("Dialling " + label + " -> StartConnection returned " + started + ".");
+                JoinStatus.Dialled = label;
                 // The identity claim goes to the dialled host, keyed on the transport's port.
                 if (started) IdentityClaim.Arm(host, transport.GetPort());
                 else IdentityClaim.Disarm();

@@ -59,6 +59,8 @@ namespace Driftwood.Connect
         // The message currently on screen, if any.
         private static string _message;
         private static bool _watching;
+        // The server the last dial went to, as its join was announced.
+        internal static string Dialled;
 
         internal static void Set(string message)
         {
@@ -152,7 +154,7 @@ namespace Driftwood.Connect
             // failure line.
             if (args.ConnectionState == LocalConnectionState.Stopped && _message != null)
             {
-                Fail("Lost the connection to " + DriftwoodConnectPlugin.Label() + ".");
+                Fail("Lost the connection to " + (Dialled ?? DriftwoodConnectPlugin.Label()) + ".");
             }
         }
 
