@@ -26,7 +26,7 @@ var typed = new ConcurrentQueue<string>();
 var input = new Thread(() => { string line; while ((line = Console.ReadLine()) != null) typed.Enqueue(line); }) { IsBackground = true };
 input.Start();
 
-string shown = null, audio = null;
+string shown = null, audio = null, box = null;
 while (input.IsAlive || !typed.IsEmpty)
 {
     if (typed.TryDequeue(out var line))
@@ -39,6 +39,8 @@ while (input.IsAlive || !typed.IsEmpty)
     Engine.RunFrame();
     var nowShown = stamp.enabled ? stamp.text : "";
     if (nowShown != shown) Console.WriteLine("[Screen] version stamp: " + (shown = nowShown));
+    var nowBox = ((TMP_Text)lobbyBox.placeholder).text;
+    if (nowBox != box) Console.WriteLine("[Screen] lobby box: " + (box = nowBox));
     var nowAudio = "paused=" + AudioListener.pause + " volume=" + AudioListener.volume;
     if (nowAudio != audio) Console.WriteLine("[Screen] audio: " + (audio = nowAudio));
     Thread.Sleep(16);

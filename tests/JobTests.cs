@@ -220,8 +220,9 @@ namespace Driftwood.Connect.Tests
 
             int deadPort;
             using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) deadPort = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-            Host.Start(Host.Armed(Host.Now, "127.0.0.1", deadPort, "Dead Island"));
-            Assert.True(Host.RunUntil(() => Host.Stamp.text == "Lost the connection to Dead Island."));
+            Host.Start(null);
+            Host.Type($"127.0.0.1:{deadPort}");
+            Assert.True(Host.RunUntil(() => Host.Stamp.text == $"Lost the connection to 127.0.0.1:{deadPort}."));
             Assert.False(Host.IslandUp);
         }
 

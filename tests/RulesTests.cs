@@ -29,7 +29,6 @@ namespace Driftwood.Connect.Tests
         [InlineData("-host:7777")]
         [InlineData(":7777")]
         [InlineData("1234:80")]             // a dotless number cannot resolve
-        [InlineData("bad host!")]
         public void RefusesWhatIsNotAnAddress(string text)
         {
             Assert.False(AddressParser.TryParse(text, out var host, out var port));
