@@ -19,6 +19,7 @@ namespace Driftwood.Connect.Tests
         public void ArmedConfigIsClearedThenJoinsItsServerAfterTheDelay()
         {
             using var server = new Server();
+            var started = DateTime.UtcNow;
             var folder = Host.Start(Host.Armed(Host.Now, "localhost", server.Port));
 
             Assert.Contains($"DriftwoodConnect 0.1.4 armed. target=localhost:{server.Port} autoConnect=True", Host.Log);
@@ -27,9 +28,9 @@ namespace Driftwood.Connect.Tests
             Assert.Contains("AutoConnect = false", config);
             Assert.Contains("ArmedAtUtc = ", config);
             Assert.Contains($"ConnectPort = {server.Port}", config);
-            Host.Frames(0.15);
-            Assert.Equal(0, server.Datagrams);
 
+            Assert.True(Host.RunUntil(() => server.Datagrams > 0));
+            Assert.True(DateTime.UtcNow - started >= TimeSpan.FromSeconds(0.3)); // AutoConnectDelaySeconds
             Assert.True(Host.RunUntil(() => Host.IslandUp));
             Assert.Contains("Dialling My Island -> StartConnection returned True.", Host.Log);
             Assert.Equal(1, server.Datagrams);
