@@ -87,9 +87,10 @@ namespace BepInEx.Configuration
             foreach (var raw in File.ReadAllLines(path))
             {
                 var line = raw.Trim();
+                var pair = line.Split('=', 2);
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (line.Length > 0 && line[0] != '#' && line.IndexOf('=') > 0)
-                    _fromFile[section + "." + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (pair.Length == 2 && pair[0].Length > 0 && line[0] != '#')
+                    _fromFile[section + "." + pair[0].Trim()] = pair[1].Trim();
             }
         }
 
