@@ -29,6 +29,7 @@ input.Start();
 string shown = null, audio = null, box = null;
 while (input.IsAlive || !typed.IsEmpty)
 {
+    Engine.RunFrame();
     if (typed.TryDequeue(out var line))
     {
         Console.WriteLine("[Screen] typed into the lobby box: " + line);
@@ -36,7 +37,6 @@ while (input.IsAlive || !typed.IsEmpty)
         if (join.enabled) join.onClick.Invoke();
         else Console.WriteLine("[Screen] Join is greyed out.");
     }
-    Engine.RunFrame();
     var nowShown = stamp.enabled ? stamp.text : "";
     if (nowShown != shown) Console.WriteLine("[Screen] version stamp: " + (shown = nowShown));
     var nowBox = ((TMP_Text)lobbyBox.placeholder).text;

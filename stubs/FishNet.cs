@@ -124,8 +124,9 @@ namespace FishNet.Transporting.UTP
             var state = LocalConnectionState.Stopped;
             try
             {
-                using (var udp = new UdpClient())
+                using (var udp = new UdpClient(AddressFamily.InterNetworkV6))
                 {
+                    udp.Client.DualMode = true;   // dials IPv4 and IPv6 addresses alike
                     udp.Client.ReceiveTimeout = AnswerWaitMs;
                     udp.Connect(address, port);
                     udp.Send(Encoding.ASCII.GetBytes("join"), 4);

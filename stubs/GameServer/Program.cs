@@ -1,6 +1,7 @@
-// Stand-in for the game's server (not rebuilt). Answers each datagram on the game port with the id of
-// that client's connection, and serves the status port, game port + 1: POST /api/v1/identity prints the
-// claim it got and answers {"claim":"accepted"}; any other request gets a 404.
+// Stand-in for the game's server (not rebuilt), on IPv4 and IPv6. Answers each datagram on the game port
+// with the id of that client's connection, and serves the status port, game port + 1:
+// POST /api/v1/identity prints the claim it got and answers {"claim":"accepted"}; any other request gets
+// a 404.
 // Usage: dotnet run --project stubs/GameServer -- [game port, 7777 when left out]
 using System;
 using System.Collections.Generic;
@@ -12,8 +13,11 @@ using System.Text.Json;
 using System.Threading;
 
 int gamePort = args.Length > 0 ? int.Parse(args[0]) : 7777;
-var game = new UdpClient(new IPEndPoint(IPAddress.Any, gamePort));
-var status = new TcpListener(IPAddress.Any, gamePort + 1);
+// Both ports answer on IPv4 and IPv6 alike, each through one dual-mode socket.
+var game = new UdpClient(AddressFamily.InterNetworkV6);
+game.Client.DualMode = true;
+game.Client.Bind(new IPEndPoint(IPAddress.IPv6Any, gamePort));
+var status = TcpListener.Create(gamePort + 1);
 status.Start();
 new Thread(ServeStatus) { IsBackground = true }.Start();
 Console.WriteLine($"Game server: game port {gamePort}, status port {gamePort + 1}.");
