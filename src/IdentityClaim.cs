@@ -191,7 +191,7 @@ namespace Driftwood.Connect
             bool sent = false;
             ClaimAnswer answer = ClaimAnswer.Unknown;
             // At most two attempts, and none after the budget has gone.
-            for (int attempt = 1; attempt <= 2 && !sent; attempt++)
+            for (int attempt = 1; attempt <= 2 && !sent && Time.realtimeSinceStartup - started < ClaimBudgetSeconds; attempt++)
             {
                 var job = new ClaimJob(host, statusPort, request);
                 // Runs on a pool thread. Run sets the volatile Done last, so Ok, Answer and

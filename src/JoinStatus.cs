@@ -65,6 +65,8 @@ namespace Driftwood.Connect
         internal static void Set(string message)
         {
             _message = message;
+            // A new message ends the hold an earlier failure left, so that hold cannot clear it.
+            Driver.CancelHold();
             Pump();
         }
 
@@ -425,6 +427,8 @@ namespace Driftwood.Connect
                 // hold.
                 _clearAt = Time.realtimeSinceStartup + seconds;
             }
+
+            internal static void CancelHold() { if (_self != null) { _self._clearAt = -1f; } }
 
             private void LateUpdate()
             {
