@@ -155,16 +155,6 @@ namespace Driftwood.Connect.Tests
             }) { IsBackground = true }.Start();
         }
 
-        // Answers the next claim a part at a time, each after the pause.
-        internal void Trickle(int pauseMs, params string[] parts)
-        {
-            new Thread(() =>
-            {
-                using var client = Status.AcceptTcpClient();
-                foreach (var part in parts) { Thread.Sleep(pauseMs); client.GetStream().Write(Encoding.ASCII.GetBytes(part)); }
-            }) { IsBackground = true }.Start();
-        }
-
         public void Dispose()
         {
             _game.Dispose();

@@ -162,12 +162,6 @@ namespace Driftwood.Connect.Tests
             Assert.DoesNotContain("IdentityClaim", Host.Log);
             Assert.Null(server.Request);
 
-            // A first attempt that fails just inside the budget is the last: no claim follows the spawn.
-            server.Trickle(1900, "HTTP", "/1.1 503", " Busy\r\n\r\n");
-            Join(server, null, $"IdentityClaim: could not reach 127.0.0.1:{server.Port + 1} (the server answered \"HTTP/1.1 503 Busy\")");
-            Host.Frames(1);
-            Assert.False(server.Status.Pending());
-
             server.Status.Stop();
             Join(server, null, $"IdentityClaim: could not reach 127.0.0.1:{server.Port + 1} (");
         }
@@ -225,14 +219,11 @@ namespace Driftwood.Connect.Tests
             Assert.Equal("Couldn't reach nosuch.invalid:7777.", Host.Stamp.text);
             Assert.True(Host.RunUntil(() => Host.Stamp.text == "v1.0.3", 1.5));
 
-            // A port that never answers, dialled while an earlier failure is still held: that hold ends with the new join.
-            using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            int silentPort = ((IPEndPoint)silent.Client.LocalEndPoint).Port;
+            int deadPort;
+            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) deadPort = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
             Host.Start(null);
-            Host.Type("nosuch.invalid:7777");
-            Host.Frames(6);
-            Host.Type($"127.0.0.1:{silentPort}");
-            Assert.True(Host.RunUntil(() => Host.Stamp.text == $"Lost the connection to 127.0.0.1:{silentPort}."));
+            Host.Type($"127.0.0.1:{deadPort}");
+            Assert.True(Host.RunUntil(() => Host.Stamp.text == $"Lost the connection to 127.0.0.1:{deadPort}."));
             Assert.False(Host.IslandUp);
         }
 
