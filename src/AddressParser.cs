@@ -1,17 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using HarmonyLib;
-using System;
-using UnityEngine;
-using FishNet;
-using FishNet.Managing;
-using FishNet.Object;
-using FishNet.Transporting;
-using FishNet.Transporting.UTP;
-using FishNet.Transporting.Multipass;
-using Steamworks;
-
 namespace Driftwood.Connect
 {
     /// <summary>

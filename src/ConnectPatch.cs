@@ -1,14 +1,9 @@
 using System;
 using System.Net;
 using System.Reflection;
-using BepInEx;
-using BepInEx.Logging;
-using FishNet.Managing;
-using FishNet.Transporting;
 using FishNet.Transporting.Multipass;
 using FishNet.Transporting.UTP;
 using HarmonyLib;
-using UnityEngine;
 
 namespace Driftwood.Connect
 {
