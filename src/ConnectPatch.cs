@@ -26,7 +26,7 @@ namespace Driftwood.Connect
             var target = AccessTools.Method(typeof(ConnectionManager), "JoinOfflineLobby");
             if (target == null)
             {
-                DriftwoodConnectPlugin.L.LogError("ConnectionManager.JoinOfflineLobby not found. The game build has moved.");
+                DriftwoodConnectPlugin.Log.LogError("ConnectionManager.JoinOfflineLobby not found. The game build has moved.");
                 return false;
             }
             _fMultipass = AccessTools.Field(typeof(ConnectionManager), "_multipass");
@@ -36,7 +36,7 @@ namespace Driftwood.Connect
             // are found.
             if (_fMultipass == null || _fClientConnectionExpected == null || _fReturnToMenuRequested == null)
             {
-                DriftwoodConnectPlugin.L.LogError("ConnectionManager fields moved: _multipass=" + (_fMultipass != null)
+                DriftwoodConnectPlugin.Log.LogError("ConnectionManager fields moved: _multipass=" + (_fMultipass != null)
                     + " _clientConnectionExpected=" + (_fClientConnectionExpected != null)
                     + " _returnToMenuRequested=" + (_fReturnToMenuRequested != null));
                 return false;
@@ -63,7 +63,7 @@ namespace Driftwood.Connect
                     label = DriftwoodConnectPlugin.Label();
                     return true;
                 }
-                DriftwoodConnectPlugin.L.LogWarning(
+                DriftwoodConnectPlugin.Log.LogWarning(
                     "No ConnectAddress configured; leaving JoinOfflineLobby alone.");
             }
             // On false every out value is cleared.
@@ -88,7 +88,7 @@ namespace Driftwood.Connect
                 var multipass = _fMultipass.GetValue(__instance) as Multipass;
                 if (multipass == null)
                 {
-                    DriftwoodConnectPlugin.L.LogError("Multipass was null on ConnectionManager; falling back to the stock method.");
+                    DriftwoodConnectPlugin.Log.LogError("Multipass was null on ConnectionManager; falling back to the stock method.");
                     // IsUsingSteam is still untouched at this point, so the stock join runs as
                     // usual.
                     return true;
@@ -100,7 +100,7 @@ namespace Driftwood.Connect
                 var transport = multipass.ClientTransport;
                 if (transport == null)
                 {
-                    DriftwoodConnectPlugin.L.LogError("Multipass returned no client transport after selecting UnityTransport.");
+                    DriftwoodConnectPlugin.Log.LogError("Multipass returned no client transport after selecting UnityTransport.");
                     JoinStatus.Fail("Couldn't start the connection. Restart the game and try again.");
                     return false;
                 }
@@ -122,7 +122,7 @@ namespace Driftwood.Connect
                 transport.SetClientAddress(host);
                 _fClientConnectionExpected.SetValue(__instance, true);
                 bool started = transport.StartConnection(false);
-                DriftwoodConnectPlugin.L.LogInfo("Dialling " + label + " -> StartConnection returned " + started + ".");
+                DriftwoodConnectPlugin.Log.LogInfo("Dialling " + label + " -> StartConnection returned " + started + ".");
                 JoinStatus.Dialled = label;
                 // The identity claim goes to the dialled host, keyed on the transport's port.
                 if (started) IdentityClaim.Arm(host, transport.GetPort());
@@ -138,7 +138,7 @@ namespace Driftwood.Connect
             }
             catch (Exception ex)
             {
-                DriftwoodConnectPlugin.L.LogError("Joining " + label + " threw (" + ex + ").");
+                DriftwoodConnectPlugin.Log.LogError("Joining " + label + " threw (" + ex + ").");
                 JoinStatus.Fail("Couldn't start the connection.");
                 // A second failure here must not escape the prefix.
                 try { _fReturnToMenuRequested.SetValue(__instance, true); } catch { }
@@ -162,7 +162,7 @@ namespace Driftwood.Connect
             }
             catch (Exception ex)
             {
-                DriftwoodConnectPlugin.L.LogWarning("Could not look up " + host + " (" + ex.GetType().Name + ": " + ex.Message + ").");
+                DriftwoodConnectPlugin.Log.LogWarning("Could not look up " + host + " (" + ex.GetType().Name + ": " + ex.Message + ").");
                 return null;
             }
         }

@@ -13,7 +13,7 @@ public class DriftwoodConnectPlugin : BaseUnityPlugin
 {
     public const string Guid = "com.quatarex.driftwood.connect";
     public const string Version = "0.1.4";
-    internal static ManualLogSource L;
+    internal static ManualLogSource Log;
 
     internal static bool SessionArmed;
 
@@ -37,7 +37,7 @@ public class DriftwoodConnectPlugin : BaseUnityPlugin
 
     private void Awake()
     {
-        L = Logger;
+        Log = Logger;
 
         Enable = Config.Bind("Client", "Enable", false,
             "Master switch. Default OFF so a stale install of this mod can never hijack a " +
@@ -77,14 +77,14 @@ public class DriftwoodConnectPlugin : BaseUnityPlugin
         }
         else
         {
-            L.LogError("DriftwoodConnect could not patch ConnectionManager.JoinOfflineLobby. " +
-                       "Neither the launcher nor a typed address can join this session.");
+            Log.LogError("DriftwoodConnect could not patch ConnectionManager.JoinOfflineLobby. " +
+                         "Neither the launcher nor a typed address can join this session.");
         }
 
         if (!Enable.Value)
         {
-            L.LogInfo($"DriftwoodConnect {Version} is idle (Client.Enable=false). Vanilla behaviour is untouched; " +
-                      "a server address typed into the Join Game menu's lobby box still joins.");
+            Log.LogInfo($"DriftwoodConnect {Version} is idle (Client.Enable=false). Vanilla behaviour is untouched; " +
+                        "a server address typed into the Join Game menu's lobby box still joins.");
             return;
         }
 
@@ -93,9 +93,9 @@ public class DriftwoodConnectPlugin : BaseUnityPlugin
         // re-evaluated on every launch.
         if (!ArmIsFresh(out whyStale))
         {
-            L.LogWarning($"DriftwoodConnect found an armed config that is {whyStale}. Not joining " +
-                         "anything: launch through Driftwood to join a server, or type its address into the " +
-                         "Join Game menu.");
+            Log.LogWarning($"DriftwoodConnect found an armed config that is {whyStale}. Not joining " +
+                           "anything: launch through Driftwood to join a server, or type its address into the " +
+                           "Join Game menu.");
             Disarm();
             return;
         }
@@ -108,8 +108,8 @@ public class DriftwoodConnectPlugin : BaseUnityPlugin
         // player if disarming failed.
         if (!Disarm())
         {
-            L.LogError($"DriftwoodConnect could not clear the arm from {Config.ConfigFilePath}. " +
-                       $"Joining anyway; the arm expires on its own within {ArmWindowHours} hours.");
+            Log.LogError($"DriftwoodConnect could not clear the arm from {Config.ConfigFilePath}. " +
+                         $"Joining anyway; the arm expires on its own within {ArmWindowHours} hours.");
         }
 
         // Keeps the game running while its window is not focused.
@@ -121,7 +121,7 @@ public class DriftwoodConnectPlugin : BaseUnityPlugin
             return;
 
         SessionArmed = true;
-        L.LogInfo($"DriftwoodConnect {Version} armed. target={Describe()} autoConnect={wantsAutoConnect}");
+        Log.LogInfo($"DriftwoodConnect {Version} armed. target={Describe()} autoConnect={wantsAutoConnect}");
 
         if (wantsAutoConnect)
             StartCoroutine(AutoConnectRoutine());
@@ -196,8 +196,8 @@ public class DriftwoodConnectPlugin : BaseUnityPlugin
             var path = Config.ConfigFilePath;
             if (!File.Exists(path))
             {
-                L.LogWarning($"The connect config is gone from {path} after clearing the arm. " +
-                              "Nothing left to auto-join from, which is the safe outcome.");
+                Log.LogWarning($"The connect config is gone from {path} after clearing the arm. " +
+                                "Nothing left to auto-join from, which is the safe outcome.");
                 return true;
             }
 
@@ -229,7 +229,7 @@ public class DriftwoodConnectPlugin : BaseUnityPlugin
         }
         catch (Exception x)
         {
-            L.LogError($"Clearing the arm threw ({x.GetType().Name}: {x.Message}).");
+            Log.LogError($"Clearing the arm threw ({x.GetType().Name}: {x.Message}).");
             return false;
         }
     }
@@ -256,7 +256,7 @@ public class DriftwoodConnectPlugin : BaseUnityPlugin
         // manager.
         if (string.IsNullOrEmpty(ConnectAddress.Value))
         {
-            L.LogWarning("AutoConnect is on but ConnectAddress is empty. Staying on the menu.");
+            Log.LogWarning("AutoConnect is on but ConnectAddress is empty. Staying on the menu.");
             yield break;
         }
 
@@ -268,7 +268,7 @@ public class DriftwoodConnectPlugin : BaseUnityPlugin
         var manager = ConnectionManager.Instance;
         if (manager == null)
         {
-            L.LogError("ConnectionManager.Instance is null after the menu settled. Cannot join.");
+            Log.LogError("ConnectionManager.Instance is null after the menu settled. Cannot join.");
             JoinStatus.Fail("Could not start the connection.");
             yield break;
         }

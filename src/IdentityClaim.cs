@@ -62,7 +62,7 @@ namespace Driftwood.Connect
                 _setLocalClient == null ||
                 !typeof(IEnumerator).IsAssignableFrom(_sendSpawnPlayer.ReturnType))
             {
-                DriftwoodConnectPlugin.L.LogWarning(
+                DriftwoodConnectPlugin.Log.LogWarning(
                     "IdentityClaim: the game's spawn path moved (initializeLocal=" + (initLocal != null)
                     + " sendSpawnPlayer=" + (_sendSpawnPlayer != null)
                     + " localClientSetter=" + (_setLocalClient != null)
@@ -130,7 +130,7 @@ namespace Driftwood.Connect
             }
             catch (Exception ex)
             {
-                DriftwoodConnectPlugin.L.LogWarning("IdentityClaim: could not stage the spawn (" + ex.Message + "); joining without a claim.");
+                DriftwoodConnectPlugin.Log.LogWarning("IdentityClaim: could not stage the spawn (" + ex.Message + "); joining without a claim.");
                 return true;
             }
 
@@ -147,12 +147,12 @@ namespace Driftwood.Connect
             try { steamId = SteamUser.GetSteamID().m_SteamID; }
             catch (Exception ex)
             {
-                DriftwoodConnectPlugin.L.LogWarning("IdentityClaim: Steam did not say who is signed in (" + ex.Message + "). Joining anyway; the server will key this character on the join slot.");
+                DriftwoodConnectPlugin.Log.LogWarning("IdentityClaim: Steam did not say who is signed in (" + ex.Message + "). Joining anyway; the server will key this character on the join slot.");
                 return false;
             }
             if (!ClaimRules.IsClaimableSteamId(steamId))
             {
-                DriftwoodConnectPlugin.L.LogWarning("IdentityClaim: Steam reported an id that is not a player account; not sending it.");
+                DriftwoodConnectPlugin.Log.LogWarning("IdentityClaim: Steam reported an id that is not a player account; not sending it.");
                 return false;
             }
             // A failed name read leaves null, and the body then carries no name.
@@ -176,7 +176,7 @@ namespace Driftwood.Connect
             // A ticket that is not done by the deadline is dropped, even if it arrives later.
             string ticketHex = ticket.Done ? ticket.Hex : null;
             if (ticketHex == null)
-                DriftwoodConnectPlugin.L.LogInfo("IdentityClaim: no Steam ticket for this claim (" +
+                DriftwoodConnectPlugin.Log.LogInfo("IdentityClaim: no Steam ticket for this claim (" +
                     (ticket.Failure ?? "Steam did not answer in time") +
                     "); the server checks it the older way.");
 
@@ -211,11 +211,11 @@ namespace Driftwood.Connect
                 string verdict = answer == ClaimAnswer.Accepted ? "; the saved character follows the player."
                     : answer == ClaimAnswer.Refused ? "; the server refused it, so this join stays on a temporary character (its chat line says why)."
                     : "; the server did not say whether it took the claim.";
-                DriftwoodConnectPlugin.L.LogInfo("IdentityClaim: told " + host + ":" + statusPort
+                DriftwoodConnectPlugin.Log.LogInfo("IdentityClaim: told " + host + ":" + statusPort
                     + " this player's Steam ID for connection " + clientId + " in " + Math.Round(elapsedMs) + " ms" + verdict);
             }
             else
-                DriftwoodConnectPlugin.L.LogWarning("IdentityClaim: could not reach " + host + ":" + statusPort
+                DriftwoodConnectPlugin.Log.LogWarning("IdentityClaim: could not reach " + host + ":" + statusPort
                     + " (" + failure + "). Joining anyway; on this join the server keys the character on the join slot.");
 
             // Cancels the ticket and drops the callback whether or not the ticket arrived. Any

@@ -261,7 +261,7 @@ namespace Driftwood.Connect
                 else if (!_hostWarned)
                 {
                     _hostWarned = true;
-                    DriftwoodConnectPlugin.L.LogWarning("JoinStatus: no root canvas above the version stamp; placing the status against its own parent, which may not be the screen.");
+                    DriftwoodConnectPlugin.Log.LogWarning("JoinStatus: no root canvas above the version stamp; placing the status against its own parent, which may not be the screen.");
                 }
 
                 // Anchors, size and text settings are rewritten every frame over whatever else has been put there.
@@ -306,7 +306,7 @@ namespace Driftwood.Connect
         {
             _broken = true;
             _message = null;
-            try { DriftwoodConnectPlugin.L.LogError("JoinStatus switched itself off for this session while " + doing + ". The join is unaffected; only the on-screen message is gone. " + e); }
+            try { DriftwoodConnectPlugin.Log.LogError("JoinStatus switched itself off for this session while " + doing + ". The join is unaffected; only the on-screen message is gone. " + e); }
             catch { }
         }
 
@@ -337,7 +337,7 @@ namespace Driftwood.Connect
                 if (!_resolved)
                 {
                     _resolved = true;
-                    DriftwoodConnectPlugin.L.LogWarning("CanvasManager._versionText not found; the join will proceed but nothing will narrate it on screen.");
+                    DriftwoodConnectPlugin.Log.LogWarning("CanvasManager._versionText not found; the join will proceed but nothing will narrate it on screen.");
                 }
                 return false;
             }
@@ -386,11 +386,11 @@ namespace Driftwood.Connect
                     RectTransform cr = ch as RectTransform;
                     if (cr != null) { sb.Append(" anchors(").Append(F(cr.anchorMin)).Append("..").Append(F(cr.anchorMax)).Append(") size ").Append(F(cr.sizeDelta)); }
                 }
-                DriftwoodConnectPlugin.L.LogInfo(sb.ToString());
+                DriftwoodConnectPlugin.Log.LogInfo(sb.ToString());
             }
             catch (Exception e)
             {
-                DriftwoodConnectPlugin.L.LogWarning("JoinStatus: could not describe the version stamp's hierarchy: " + e.Message);
+                DriftwoodConnectPlugin.Log.LogWarning("JoinStatus: could not describe the version stamp's hierarchy: " + e.Message);
             }
         }
 

@@ -36,7 +36,7 @@ namespace Driftwood.Connect
             {
                 // Addresses cannot be offered in this build's menu. Nothing else depends on this; the
                 // launcher path needs none of it, and the log says plainly what is missing.
-                DriftwoodConnectPlugin.L.LogWarning("MenuJoin: the Join Game menu moved (change=" + (change != null) +
+                DriftwoodConnectPlugin.Log.LogWarning("MenuJoin: the Join Game menu moved (change=" + (change != null) +
                     " join=" + (join != null) + " field=" + (_fField != null) + " button=" + (_fButton != null) +
                     "). Addresses cannot be typed in the menu this build; the launcher path is unaffected.");
                 return false;
@@ -94,7 +94,7 @@ namespace Driftwood.Connect
             }
             catch (Exception e)
             {
-                DriftwoodConnectPlugin.L.LogWarning("MenuJoin: could not widen the lobby-ID box (" + e.Message + "). Pasting an address may not work this session.");
+                DriftwoodConnectPlugin.Log.LogWarning("MenuJoin: could not widen the lobby-ID box (" + e.Message + "). Pasting an address may not work this session.");
             }
         }
 
@@ -125,7 +125,7 @@ namespace Driftwood.Connect
                 // which call failed so it is not just that.
                 if (_changeWarned) { return; }
                 _changeWarned = true;
-                DriftwoodConnectPlugin.L.LogWarning("MenuJoin: the Join button cannot follow the lobby box (" + e.Message + "). Typed addresses may leave it greyed out.");
+                DriftwoodConnectPlugin.Log.LogWarning("MenuJoin: the Join button cannot follow the lobby box (" + e.Message + "). Typed addresses may leave it greyed out.");
             }
         }
 
@@ -159,7 +159,7 @@ namespace Driftwood.Connect
                 // branch is left to handle the button.
                 if (!ConnectPatch.Applied)
                 {
-                    DriftwoodConnectPlugin.L.LogError("MenuJoin: address typed but the join patch is not in place; not dialling.");
+                    DriftwoodConnectPlugin.Log.LogError("MenuJoin: address typed but the join patch is not in place; not dialling.");
                     return true;
                 }
 
@@ -167,7 +167,7 @@ namespace Driftwood.Connect
                 if (cm == null)
                 {
                     // No connection manager to hand the join to, so the failure is shown instead.
-                    DriftwoodConnectPlugin.L.LogError("MenuJoin: ConnectionManager.Instance is null; cannot join from the menu.");
+                    DriftwoodConnectPlugin.Log.LogError("MenuJoin: ConnectionManager.Instance is null; cannot join from the menu.");
                     JoinStatus.Fail("Could not start the connection.");
                     return false;
                 }
@@ -178,7 +178,7 @@ namespace Driftwood.Connect
                 _pendingPort = port;
                 took = true;
 
-                DriftwoodConnectPlugin.L.LogInfo("MenuJoin: joining " + LabelFor(host, port) + " typed in the Join Game menu.");
+                DriftwoodConnectPlugin.Log.LogInfo("MenuJoin: joining " + LabelFor(host, port) + " typed in the Join Game menu.");
                 JoinStatus.Set("Connecting to " + LabelFor(host, port));
                 JoinStatus.Watch();
                 // Keeps the client running while its window is not focused, so the join carries on.
@@ -189,7 +189,7 @@ namespace Driftwood.Connect
             catch (Exception e)
             {
                 // Clear whatever this call stored; the vanilla branch runs only if no address was taken yet.
-                DriftwoodConnectPlugin.L.LogError("MenuJoin: join from the menu failed (" + e + ").");
+                DriftwoodConnectPlugin.Log.LogError("MenuJoin: join from the menu failed (" + e + ").");
                 _pendingHost = null;
                 _pendingPort = 0;
                 // Once an address was taken, returning false keeps the vanilla branch from also
