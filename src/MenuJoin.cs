@@ -14,8 +14,8 @@ namespace Driftwood.Connect
     // Join button is pressed.
     internal static class MenuJoin
     {
-        private static FieldInfo _fField;
-        private static FieldInfo _fButton;
+        private static FieldInfo _fLobbyIdInputField;
+        private static FieldInfo _fJoinByIDButton;
 
         // The last address typed, waiting for the connect to take it.
         private static string _pendingHost;
@@ -29,15 +29,15 @@ namespace Driftwood.Connect
             MethodInfo change = AccessTools.Method(typeof(ButtonManager), "OnLobbyIDInputFieldChange");
             MethodInfo join = AccessTools.Method(typeof(ButtonManager), "JoinByIDButton");
             MethodInfo start = AccessTools.Method(typeof(ButtonManager), "Start");
-            _fField = AccessTools.Field(typeof(ButtonManager), "_lobbyIdInputField");
-            _fButton = AccessTools.Field(typeof(ButtonManager), "_joinByIDButton");
+            _fLobbyIdInputField = AccessTools.Field(typeof(ButtonManager), "_lobbyIdInputField");
+            _fJoinByIDButton = AccessTools.Field(typeof(ButtonManager), "_joinByIDButton");
 
-            if (change == null || join == null || _fField == null || _fButton == null)
+            if (change == null || join == null || _fLobbyIdInputField == null || _fJoinByIDButton == null)
             {
                 // Addresses cannot be offered in this build's menu. Nothing else depends on this; the
                 // launcher path needs none of it, and the log says plainly what is missing.
                 DriftwoodConnectPlugin.Log.LogWarning("MenuJoin: the Join Game menu moved (change=" + (change != null) +
-                    " join=" + (join != null) + " field=" + (_fField != null) + " button=" + (_fButton != null) +
+                    " join=" + (join != null) + " field=" + (_fLobbyIdInputField != null) + " button=" + (_fJoinByIDButton != null) +
                     "). Addresses cannot be typed in the menu this build; the launcher path is unaffected.");
                 return false;
             }
@@ -75,7 +75,7 @@ namespace Driftwood.Connect
         {
             try
             {
-                TMP_InputField field = _fField.GetValue(__instance) as TMP_InputField;
+                TMP_InputField field = _fLobbyIdInputField.GetValue(__instance) as TMP_InputField;
                 if (field == null) { return; }
                 if (field.contentType != TMP_InputField.ContentType.Standard) { field.contentType = TMP_InputField.ContentType.Standard; }
                 if (field.characterValidation != TMP_InputField.CharacterValidation.None) { field.characterValidation = TMP_InputField.CharacterValidation.None; }
@@ -105,12 +105,12 @@ namespace Driftwood.Connect
         {
             try
             {
-                Button button = _fButton.GetValue(__instance) as Button;
+                Button button = _fJoinByIDButton.GetValue(__instance) as Button;
                 // An already enabled button means the vanilla handler accepted the text, so the
                 // parse is skipped.
                 if (button == null || button.enabled) { return; }
 
-                TMP_InputField field = _fField.GetValue(__instance) as TMP_InputField;
+                TMP_InputField field = _fLobbyIdInputField.GetValue(__instance) as TMP_InputField;
                 if (field == null) { return; }
 
                 string host; int port;
@@ -137,7 +137,7 @@ namespace Driftwood.Connect
             bool took = false;
             try
             {
-                TMP_InputField field = _fField.GetValue(__instance) as TMP_InputField;
+                TMP_InputField field = _fLobbyIdInputField.GetValue(__instance) as TMP_InputField;
                 if (field == null) { return true; }
 
                 string text = (field.text ?? "").Trim();
