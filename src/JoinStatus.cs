@@ -364,16 +364,16 @@ namespace Driftwood.Connect
                     RectTransform tr = t as RectTransform;
                     if (tr != null)
                     {
-                        sb.Append(" anchors(").Append(F(tr.anchorMin)).Append("..").Append(F(tr.anchorMax)).Append(')')
-                          .Append(" pos ").Append(F(tr.anchoredPosition)).Append(" size ").Append(F(tr.sizeDelta))
-                          .Append(" rect ").Append(F(tr.rect.size));
+                        sb.Append(" anchors(").Append(Format(tr.anchorMin)).Append("..").Append(Format(tr.anchorMax)).Append(')')
+                          .Append(" pos ").Append(Format(tr.anchoredPosition)).Append(" size ").Append(Format(tr.sizeDelta))
+                          .Append(" rect ").Append(Format(tr.rect.size));
                     }
                     Canvas c = t.GetComponent<Canvas>();
                     if (c != null)
                     {
                         sb.Append(" [Canvas ").Append(c.renderMode).Append(c.isRootCanvas ? " ROOT" : "").Append(']');
                         CanvasScaler cs = t.GetComponent<CanvasScaler>();
-                        if (cs != null) { sb.Append(" [CanvasScaler ").Append(cs.uiScaleMode).Append(' ').Append(F(cs.referenceResolution)).Append(']'); }
+                        if (cs != null) { sb.Append(" [CanvasScaler ").Append(cs.uiScaleMode).Append(' ').Append(Format(cs.referenceResolution)).Append(']'); }
                     }
                     if (t.GetComponent<CanvasGroup>() != null) { sb.Append(" [CanvasGroup]"); }
                     if (t.GetComponent<LayoutGroup>() != null) { sb.Append(" [LayoutGroup]"); }
@@ -384,7 +384,7 @@ namespace Driftwood.Connect
                     Transform ch = rect.GetChild(i);
                     sb.Append("\n  child ").Append(ch.name).Append(ch.gameObject.activeSelf ? "" : " (inactive)");
                     RectTransform cr = ch as RectTransform;
-                    if (cr != null) { sb.Append(" anchors(").Append(F(cr.anchorMin)).Append("..").Append(F(cr.anchorMax)).Append(") size ").Append(F(cr.sizeDelta)); }
+                    if (cr != null) { sb.Append(" anchors(").Append(Format(cr.anchorMin)).Append("..").Append(Format(cr.anchorMax)).Append(") size ").Append(Format(cr.sizeDelta)); }
                 }
                 DriftwoodConnectPlugin.Log.LogInfo(sb.ToString());
             }
@@ -394,7 +394,7 @@ namespace Driftwood.Connect
             }
         }
 
-        private static string F(Vector2 v)
+        private static string Format(Vector2 v)
         {
             return "(" + v.x.ToString("0.##") + "," + v.y.ToString("0.##") + ")";
         }
