@@ -56,16 +56,16 @@ namespace Driftwood.Connect
 
                 // Also refuses ":7777", whose host part is empty.
                 if (hostPart.Length == 0 || hostPart[0] == '.' || hostPart[0] == '-') return false;
-                bool hasLetter = false;
+                bool hasLetterOrDot = false;
                 foreach (char c in hostPart)
                 {
                     bool letter = c >= 'a' && c <= 'z' || c >= 'A' && c <= 'Z';
                     bool digit = c >= '0' && c <= '9';
                     if (!(letter || digit || c == '.' || c == '-')) return false;
                     // "1234:80" is refused, while a dotted address passes by its dots.
-                    if (c == '.' || letter) hasLetter = true; // a dotless leftover cannot resolve
+                    if (c == '.' || letter) hasLetterOrDot = true; // a dotless leftover cannot resolve
                 }
-                if (!hasLetter) return false;
+                if (!hasLetterOrDot) return false;
             }
 
             if (rest != null)
