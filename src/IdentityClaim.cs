@@ -263,7 +263,7 @@ namespace Driftwood.Connect
                 if (r.m_eResult == EResult.k_EResultOK)
                 {
                     // m_cubTicket bytes become twice as many hex digits, so 100 bytes give 200.
-                    Hex = ClaimRules.ToHex(r.m_rgubTicket, (int)r.m_cubTicket);
+                    Hex = ClaimRules.ToHex(r.m_rgubTicket, r.m_cubTicket);
                     if (!ClaimRules.IsSendableTicket(Hex))
                     {
                         Failure = "Steam's ticket was " + r.m_cubTicket + " bytes, outside what the server takes";
